@@ -1,0 +1,201 @@
+/*
+ * Holds the snapshot types that sensor warnings and status lines are built from. Also reads a CPU
+ * temperature from a named shared-memory block of fixed-size sensor entries. TryReadCpuTemp checks
+ * the block's header, then walks the entries and keeps plausible temperature readings. It picks
+ * one value by label priority. Any failure moves on to the next mapping name, and the method
+ * returns null at the end.
+ */
+using System.Management;
+using System.Windows.Automation;
+
+namespace BrivoRo.Core;
+
+/// <summary>
+/// Time defaults to construction time and becomes the timestamp of every sensor event made from the
+/// snapshot.
+/// </summary>
+public sealed class HardwareSnapshot
+{
+    public DateTime Time { get; init; } = DateTime.Now;
+
+    public int? CpuTempC { get; init; }
+
+    public string? CpuTempSource { get; init; }
+
+    public GpuReading? Gpu { get; init; }
+
+    public IReadOnlyList<DriveReading> Drives { get; init; } = Array.Empty<DriveReading>();
+
+    public string? Notes { get; init; }
+
+    /// <summary>
+    /// One line for the CPU or its absence, one for the GPU only when present, and one per drive,
+    /// e.g. "Disk 41°C Healthy" or "Disk Unknown" without a temperature.
+    /// </summary>
+    public IEnumerable<string> StatusLines()
+    {
+        if (CpuTempC is { } c)
+        {
+            yield return $"CPU {c}°C";
+        }
+        else
+        {
+            yield return "CPU temp unavailable";
+        }
+
+        if (Gpu is { } g)
+        {
+            yield return string.IsNullOrEmpty(g.Name) ? $"GPU {g.TempC:0}°C" : $"{g.Name} {g.TempC:0}°C";
+        }
+
+        foreach (var d in Drives)
+        {
+            var parts = new List<string> { d.Name };
+            if (d.TempC is { } t)
+            {
+                parts.Add($"{t}°C");
+            }
+            parts.Add(d.Health);
+            yield return string.Join(" ", parts);
+        }
+    }
+}
+
+public sealed class DriveReading
+{
+    public string Name { get; init; } = "Disk";
+
+    public int? TempC { get; init; }
+
+    public string Health { get; init; } = "Unknown";
+
+    public bool IsBoot { get; init; }
+
+    public string? BusType { get; init; }
+}
+
+public sealed class GpuReading
+{
+    public double TempC { get; init; }
+
+    public string Name { get; init; } = "GPU";
+}
+
+internal static class HwinfoReader
+{
+    private const string MapName = "Global\\HWiNFO_SENS_SM2";
+    private const string MapNameLocal = "HWiNFO_SENS_SM2";
+    private const uint Signature = 0x53695748;
+
+    private const int TempReading = 1;
+
+    /// <summary>
+    /// Tries the global mapping name, then the local one. A mapping is skipped if it is too small
+    /// or its first word isn't Signature. It is also skipped if its header gives an entry size
+    /// under 280, or an entry count of zero or over 10,000.
+    /// </summary>
+    public static int? TryReadCpuTemp()
+    {
+        foreach (var name in new[] { MapName, MapNameLocal })
+        {
+            try
+            {
+                using var mmf = System.IO.MemoryMappedFiles.MemoryMappedFile.OpenExisting(name, System.IO.MemoryMappedFiles.MemoryMappedFileRights.Read);
+                using var acc = mmf.CreateViewAccessor(0, 0, System.IO.MemoryMappedFiles.MemoryMappedFileAccess.Read);
+                if (acc.Capacity < 40)
+                {
+                    continue;
+                }
+                if (acc.ReadUInt32(0) != Signature)
+                {
+                    continue;
+                }
+                var sensorOffset = acc.ReadUInt32(36);
+                var sensorSize = acc.ReadUInt32(40);
+                var sensorCount = acc.ReadUInt32(44);
+                if (sensorSize < 280 || sensorCount == 0 || sensorCount > 10_000)
+                {
+                    continue;
+                }
+
+                int? primary = null, ccd = null, coreAny = null;
+                for (uint i = 0; i < sensorCount; i++)
+                {
+                    // Entries lie back to back from sensorOffset; the loop stops at the first
+                    // entry that would run past the view.
+                    var at = sensorOffset + (i * sensorSize);
+                    if (at + 280 > acc.Capacity)
+                    {
+                        break;
+                    }
+                    if (acc.ReadInt32(at) != TempReading)
+                    {
+                        continue;
+                    }
+                    // The label is a zero-terminated field at byte 12 of the entry, and the
+                    // reading is a double at byte 284.
+                    var labelOriginal = ReadSz(acc, at + 4 + 4 + 4, 128);
+                    var value = acc.ReadDouble(at + 4 + 4 + 4 + 128 + 128 + 16);
+                    if (!HardwareProbePlausible(value))
+                    {
+                        continue;
+                    }
+                    var celsius = (int)Math.Round(value);
+                    var lower = labelOriginal.ToLowerInvariant();
+                    // Package labels beat Tctl, Tdie or CCD labels, which beat other non-core CPU
+                    // labels; each group keeps its highest value. So CPU Package 62 with Tctl 70
+                    // returns 62.
+                    if (lower.Contains("cpu package") || lower == "package")
+                    {
+                        primary = Max(primary, celsius);
+                    }
+                    else if (lower.Contains("tctl") || lower.Contains("tdie") || lower.Contains("cpu ccd"))
+                    {
+                        ccd = Max(ccd, celsius);
+                    }
+                    else if (lower.Contains("cpu") && !lower.Contains("core"))
+                    {
+                        coreAny = Max(coreAny, celsius);
+                    }
+                }
+
+                return primary ?? ccd ?? coreAny;
+            }
+            catch (System.IO.FileNotFoundException)
+            {
+                // HWiNFO not running; try the next mapping name.
+            }
+            catch
+            {
+                // Mapping open failed for another reason; try the next mapping name.
+            }
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Inclusive 15–115 °C; readings outside it are skipped, not clamped.
+    /// </summary>
+    private static bool HardwareProbePlausible(double c) => c >= 15 && c <= 115;
+
+    /// <summary>
+    /// A group with no value yet takes b as is.
+    /// </summary>
+    private static int Max(int? a, int b) => Math.Max(a ?? b, b);
+
+    /// <summary>
+    /// Reads a fixed-width field, cuts it at the first zero byte or keeps all of it, then decodes
+    /// it as UTF-8 and trims it.
+    /// </summary>
+    private static string ReadSz(System.IO.MemoryMappedFiles.MemoryMappedViewAccessor acc, long offset, int bytes)
+    {
+        var buf = new byte[bytes];
+        acc.ReadArray(offset, buf, 0, bytes);
+        var end = Array.IndexOf(buf, (byte)0);
+        if (end < 0)
+        {
+            end = buf.Length;
+        }
+        return System.Text.Encoding.UTF8.GetString(buf, 0, end).Trim();
+    }
+}
