@@ -102,7 +102,7 @@ internal static class HwinfoReader
             {
                 using var mmf = System.IO.MemoryMappedFiles.MemoryMappedFile.OpenExisting(name, System.IO.MemoryMappedFiles.MemoryMappedFileRights.Read);
                 using var acc = mmf.CreateViewAccessor(0, 0, System.IO.MemoryMappedFiles.MemoryMappedFileAccess.Read);
-                if (acc.Capacity < 40)
+                if (acc.Capacity < 44)
                 {
                     continue;
                 }
@@ -110,9 +110,9 @@ internal static class HwinfoReader
                 {
                     continue;
                 }
-                var sensorOffset = acc.ReadUInt32(36);
-                var sensorSize = acc.ReadUInt32(40);
-                var sensorCount = acc.ReadUInt32(44);
+                var sensorOffset = acc.ReadUInt32(32);
+                var sensorSize = acc.ReadUInt32(36);
+                var sensorCount = acc.ReadUInt32(40);
                 if (sensorSize < 280 || sensorCount == 0 || sensorCount > 10_000)
                 {
                     continue;
