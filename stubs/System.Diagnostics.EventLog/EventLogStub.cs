@@ -87,11 +87,13 @@ public class EventLogQuery
         return events;
     }
 
+    private XPathExpression? _expression;
+
     internal bool Matches(XElement ev)
     {
-        var expression = XPathExpression.Compile(Query, new EventLogXPathContext());
+        _expression ??= XPathExpression.Compile(Query, new EventLogXPathContext());
         var root = new XDocument(new XElement(ev)).CreateNavigator();
-        return root.Select(expression).MoveNext();
+        return root.Select(_expression).MoveNext();
     }
 }
 
