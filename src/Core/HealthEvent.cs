@@ -31,8 +31,8 @@ public sealed class HealthEvent
     public string? Details { get; init; }
 
     /// <summary>
-    /// Dedup identity: round-trip time, provider, event id and record id; a null RecordId leaves
-    /// the last segment empty.
+    /// Dedup identity: round-trip time, provider, event id, record id and title; a null RecordId
+    /// leaves its segment empty, so the title tells apart sensor events from one reading.
     /// </summary>
-    public string Key => $"{Time:o}|{Provider}|{EventId}|{RecordId}";
+    public string Key => $"{Time:o}|{Provider}|{EventId}|{RecordId}|{Title}";
 }

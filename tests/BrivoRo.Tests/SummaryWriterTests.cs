@@ -44,7 +44,10 @@ public class SummaryWriterTests
             Event("Microsoft-Windows-Kernel-Power", 41, 1, DateTime.Now.AddHours(-1)),
             Event("stornvme", 129, 2, DateTime.Now.AddDays(-4)));
         WriteLog("Application", Event("Application Error", 1000, 1, DateTime.Now.AddHours(-3), data: "game.exe"));
-        File.WriteAllText(WmiFile, """{ "MSFT_PhysicalDisk": [ { "DeviceId": "0", "FriendlyName": "SSD", "HealthStatus": 0, "BusType": 17, "IsSystem": true, "IsBoot": true } ] }""");
+        File.WriteAllText(WmiFile, """
+            { "MSFT_PhysicalDisk": [ { "DeviceId": "0", "FriendlyName": "SSD", "HealthStatus": 0, "BusType": 17, "IsSystem": true, "IsBoot": true },
+              { "DeviceId": "1", "FriendlyName": "WDC Blue", "HealthStatus": 1, "BusType": 11, "IsSystem": false, "IsBoot": false } ] }
+            """);
         Environment.SetEnvironmentVariable("STUB_GPU", "NVIDIA GeForce RTX 4070, 85");
         Environment.SetEnvironmentVariable("STUB_CPU_TEMP", "52.875");
         new AppSettings { LookbackDays = 3 }.Save();
@@ -53,13 +56,14 @@ public class SummaryWriterTests
 
         Assert.Contains("PC Health: RED (ALERT) — The PC restarted without shutting down cleanly\n", text);
         Assert.Contains("Game Errors: YELLOW (1) — 1 game crash in the last 7d (game).\n", text);
-        Assert.Contains("Hardware:\n  CPU 53°C\n  NVIDIA GeForce RTX 4070 85°C\n  SSD Healthy\n", text);
-        // The NVMe reset is older than the 3 days of the LookbackDays setting; the hot GPU is a sensor event.
-        Assert.Contains("Flagged events (last 3 days): 3  (2 PC, 1 game)\n", text);
+        Assert.Contains("Hardware:\n  CPU 53°C\n  NVIDIA GeForce RTX 4070 85°C\n  SSD Healthy\n  WDC Blue Warning\n", text);
+        // The NVMe reset is older than the 3 days of the LookbackDays setting; the hot GPU and the drive warning are sensor events.
+        Assert.Contains("Flagged events (last 3 days): 4  (3 PC, 1 game)\n", text);
         Assert.Contains("WARNING  NVIDIA GeForce RTX 4070 is running hot  (Hardware, HardwareProbe 0)", text);
+        Assert.Contains("WARNING  WDC Blue has a health warning  (Disk, HardwareProbe 0)", text);
         Assert.DoesNotContain("Status:", text);
 
-        Assert.Contains("Flagged events (last 7 days): 4  (3 PC, 1 game)\n", RunMain("--summary", "7"));
+        Assert.Contains("Flagged events (last 7 days): 5  (4 PC, 1 game)\n", RunMain("--summary", "7"));
     }
 
     private static string RunMain(params string[] args)
