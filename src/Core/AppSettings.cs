@@ -9,15 +9,6 @@ namespace BrivoRo.Core;
 
 public sealed class AppSettings
 {
-    /// <summary>
-    /// Same conventions as the history file written by HealthEngine.
-    /// </summary>
-    private static readonly JsonSerializerOptions JsonOptions = new()
-    {
-        WriteIndented = true,
-        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
-    };
-
     /// <summary>DDWatchdog under the user's local application data.</summary>
     public static string DataDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DDWatchdog");
 
@@ -66,7 +57,7 @@ public sealed class AppSettings
             {
                 return new();
             }
-            return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsPath), JsonOptions) ?? new();
+            return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsPath), HealthEngine.JsonOptions) ?? new();
         }
         catch
         {
@@ -79,7 +70,7 @@ public sealed class AppSettings
         try
         {
             Directory.CreateDirectory(DataDirectory);
-            File.WriteAllText(SettingsPath, JsonSerializer.Serialize(this, JsonOptions));
+            File.WriteAllText(SettingsPath, JsonSerializer.Serialize(this, HealthEngine.JsonOptions));
         }
         catch
         {

@@ -28,9 +28,9 @@ public sealed class HealthEngine : IDisposable
     private readonly Dispatcher _dispatcher;
     /// <summary>
     /// Shared by LoadHistory and SaveHistory so the file is read back with the same camel-case
-    /// names it was written with.
+    /// names it was written with; AppSettings uses it for settings.json too.
     /// </summary>
-    private static readonly JsonSerializerOptions JsonOptions = new()
+    internal static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,

@@ -478,7 +478,7 @@ public static class IconFactory
     /// <summary>
     /// Any level other than Yellow or Red, Green included, gets the default color.
     /// </summary>
-    static Color StatusColor(HealthLevel level) => level switch
+    internal static Color StatusColor(HealthLevel level) => level switch
     {
         HealthLevel.Yellow => Color.FromArgb(240, 138, 62),
         HealthLevel.Red => Color.FromArgb(229, 83, 75),

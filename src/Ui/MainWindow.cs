@@ -121,12 +121,8 @@ public sealed class MainWindow : Window
     {
         block.Text = $"{when}: {lane.Level.ToString().ToUpperInvariant()} ({lane.ShortLabel})\n{lane.Reason}";
         // The tray icon's status colours.
-        block.Foreground = new SolidColorBrush(lane.Level switch
-        {
-            HealthLevel.Red => Color.FromRgb(229, 83, 75),
-            HealthLevel.Yellow => Color.FromRgb(240, 138, 62),
-            _ => Color.FromRgb(76, 195, 138),
-        });
+        var status = IconFactory.StatusColor(lane.Level);
+        block.Foreground = new SolidColorBrush(Color.FromRgb(status.R, status.G, status.B));
     }
 
     private static Border Card(string title, TextBlock live, TextBlock window)

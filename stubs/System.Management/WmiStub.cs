@@ -37,7 +37,7 @@ public class ManagementObjectSearcher : Component
         var className = Regex.Match(_query, @"\bFROM\s+(\w+)", RegexOptions.IgnoreCase).Groups[1].Value;
         using var doc = JsonDocument.Parse(File.ReadAllText(file));
         var instances = doc.RootElement.TryGetProperty(className, out var list)
-            ? list.EnumerateArray().Select(i => new ManagementObject(i.EnumerateObject().ToDictionary(p => p.Name, p => Value(p.Value)))).ToList()
+            ? list.EnumerateArray().Select(i => new ManagementObject(i.EnumerateObject().ToDictionary(p => p.Name, p => Value(p.Value), StringComparer.OrdinalIgnoreCase))).ToList()
             : new List<ManagementObject>();
         return new ManagementObjectCollection(instances);
     }
@@ -97,7 +97,7 @@ public class ManagementBaseObject : Component
 
     internal ManagementBaseObject(Dictionary<string, object?> properties)
     {
-        _properties = new Dictionary<string, object?>(properties, StringComparer.OrdinalIgnoreCase);
+        _properties = properties;
     }
 
     /// <summary>A property the instance lacks throws, as WMI does.</summary>

@@ -32,7 +32,7 @@ public class HardwareTests
         var snap = HardwareProbe.Read();
 
         // No disk is flagged, so the NVMe disk is promoted to boot disk and comes first.
-Assert.Equal(new[] { "Samsung 990 PRO", "Archive", "Data HDD" }, snap.Drives.Select(d => d.Name));
+        Assert.Equal(new[] { "Samsung 990 PRO", "Archive", "Data HDD" }, snap.Drives.Select(d => d.Name));
         Assert.Equal(new int?[] { 41, null, null }, snap.Drives.Select(d => d.TempC));
         Assert.Equal(new[] { true, false, false }, snap.Drives.Select(d => d.IsBoot));
         Assert.Equal(new[] { "Warning", "Healthy", "Healthy" }, snap.Drives.Select(d => d.Health));
