@@ -122,9 +122,9 @@ internal static class HwinfoReader
                 for (uint i = 0; i < sensorCount; i++)
                 {
                     // Entries lie back to back from sensorOffset; the loop stops at the first
-                    // entry that would run past the view.
+                    // entry whose reading would run past the view.
                     var at = sensorOffset + (i * sensorSize);
-                    if (at + 280 > acc.Capacity)
+                    if (at + 292 > acc.Capacity)
                     {
                         break;
                     }

@@ -1,8 +1,8 @@
 /*
  * Gathers one snapshot of machine health. Read calls the drive, GPU and CPU readers in a fixed
  * order, and all of them share one notes list, so failures are recorded there instead of thrown.
- * Drives come from two Windows Storage WMI queries joined by device id. The GPU reading comes from
- * one nvidia-smi run, and the CPU temperature from the first of four sources that yields a
+ * Drives come from three Windows Storage WMI queries joined by device id. The GPU reading comes
+ * from one nvidia-smi run, and the CPU temperature from the first of four sources that yields a
  * plausible value. The only state kept between calls is the cached Ryzen Master CLI path.
  */
 using System.Diagnostics;
@@ -46,16 +46,31 @@ public static class HardwareProbe
     }
 
     /// <summary>
-    /// Joins MSFT_PhysicalDisk rows with MSFT_StorageReliabilityCounter rows on a case-insensitive
-    /// device id, so a disk gets a temperature only when both queries report the same id. A failure
-    /// of the disk query is caught at the end, adds a note, and returns whatever was collected,
-    /// which may be empty.
+    /// Joins MSFT_PhysicalDisk rows with MSFT_Disk boot flags and MSFT_StorageReliabilityCounter
+    /// rows on a case-insensitive device id, so a disk gets a temperature only when both queries
+    /// report the same id. A failure of either disk query is caught at the end, adds a note, and
+    /// returns whatever was collected, which may be empty.
     /// </summary>
     static List<DriveReading> ReadDrives(List<string> notes)
     {
         var result = new List<DriveReading>();
         try
         {
+            // IsSystem (OS volume) / IsBoot (physical disk the firmware boots from) live on
+            // MSFT_Disk, whose Number is the physical disk's DeviceId.
+            var bootDisks = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            using (var searcher = new System.Management.ManagementObjectSearcher(
+                @"root\Microsoft\Windows\Storage", "SELECT * FROM MSFT_Disk"))
+            {
+                foreach (System.Management.ManagementObject obj in searcher.Get())
+                {
+                    using (obj)
+                    {
+                        if (IsTruthy(obj["IsSystem"]) || IsTruthy(obj["IsBoot"])) bootDisks.Add(obj["Number"]?.ToString() ?? "");
+                    }
+                }
+            }
+
             // Physical disks and their firmware/OS health verdict.
             var physical = new Dictionary<string, (string Name, string Health, string Bus, bool IsBoot)>(StringComparer.OrdinalIgnoreCase);
             using (var searcher = new System.Management.ManagementObjectSearcher(
@@ -71,8 +86,7 @@ public static class HardwareProbe
                         var name = obj["FriendlyName"]?.ToString() ?? "Disk";
                         var health = HealthName(obj["HealthStatus"]);
                         var bus = BusName(obj["BusType"]);
-                        // IsSystem (OS volume) / IsBoot (physical disk the firmware boots from).
-                        var isBoot = IsTruthy(obj["IsSystem"]) || IsTruthy(obj["IsBoot"]);
+                        var isBoot = bootDisks.Contains(deviceId);
                         // Indexer assignment rather than Add, so a repeated key replaces the
                         // earlier disk instead of throwing.
                         physical[deviceId] = (name, health, bus, isBoot);
@@ -302,12 +316,12 @@ public static class HardwareProbe
             {
                 using (obj)
                 {
-                    // Values above 200 are treated as tenths of a Kelvin, lower ones as Celsius.
+                    // Values above 200 are treated as whole Kelvin, lower ones as Celsius.
                     if (obj["Temperature"] == null) continue;
                     var raw = Convert.ToDouble(obj["Temperature"]);
-                    // e.g. raw 3182 gives 318.2 − 273.15 = 45.05, which rounds to 45, while raw 45
-                    // is used as 45 directly.
-                    var celsius = raw > 200 ? raw / 10.0 - 273.15 : raw;
+                    // e.g. raw 318 gives 318 − 273.15 = 44.85, which rounds to 45, while raw 45 is
+                    // used as 45 directly.
+                    var celsius = raw > 200 ? raw - 273.15 : raw;
                     if (PlausibleCpuTemp(celsius)) candidates.Add((int)Math.Round(celsius));
                 }
             }

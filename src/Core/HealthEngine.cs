@@ -122,6 +122,7 @@ public sealed class HealthEngine : IDisposable
         Changed?.Invoke();
 
         var scanned = new List<HealthEvent>();
+        string? failure = null;
         try
         {
             // A preScanned list replaces the scan entirely; if the scan throws, scanned stays
@@ -130,7 +131,7 @@ public sealed class HealthEngine : IDisposable
         }
         catch (Exception ex)
         {
-            StatusText = "Log scan failed: " + ex.Message;
+            failure = "Log scan failed: " + ex.Message;
         }
 
         var history = LoadHistory();
@@ -158,10 +159,11 @@ public sealed class HealthEngine : IDisposable
 
         // The watcher starts only after the merged list exists, so OnLiveEvent's Key check sees
         // the scanned events.
-        try { _watcher.Start(); } catch (Exception ex) { StatusText = "Live watch failed: " + ex.Message; }
+        try { _watcher.Start(); } catch (Exception ex) { failure = "Live watch failed: " + ex.Message; }
         _hardwareTimer.Start();
 
-        StatusText = $"Watching event logs. {Events.Count} event(s) in the last {days} days.";
+        // A scan or watch failure stays the status instead of the watching line.
+        StatusText = failure ?? $"Watching event logs. {Events.Count} event(s) in the last {days} days.";
         Changed?.Invoke();
     }
 

@@ -236,9 +236,10 @@ public static class IconFactory
         // Empty or negative rectangles return null instead of letting the Bitmap constructor
         // throw.
         if (r.Width < 1 || r.Height < 1) return null;
+        Bitmap? bmp = null;
         try
         {
-            var bmp = new Bitmap(r.Width, r.Height, PixelFormat.Format32bppPArgb);
+            bmp = new Bitmap(r.Width, r.Height, PixelFormat.Format32bppPArgb);
             using var g = Graphics.FromImage(bmp);
             // Copies from physical screen coordinates, so the rectangle must already be in device
             // pixels.
@@ -248,7 +249,8 @@ public static class IconFactory
         catch
         {
             // Any capture failure also yields null, so callers treat "nothing captured" and
-            // "capture failed" alike.
+            // "capture failed" alike; the unused bitmap is released.
+            bmp?.Dispose();
             return null;
         }
     }
@@ -795,8 +797,9 @@ public static class IconFactory
             bw.Write(0);
             bw.Write(0);
 
+            // Locked as straight (non-premultiplied) ARGB, which is what the icon format expects.
             var data = source.LockBits(new Rectangle(0, 0, w, h),
-                ImageLockMode.ReadOnly, PixelFormat.Format32bppPArgb);
+                ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
             try
             {
                 var row = new byte[rowBytes];

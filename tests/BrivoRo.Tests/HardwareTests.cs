@@ -11,10 +11,11 @@ public class HardwareTests
 
     private const string Disks = """
         "MSFT_PhysicalDisk": [
-          { "DeviceId": "0", "FriendlyName": "Data HDD", "HealthStatus": 0, "BusType": 11, "IsSystem": false, "IsBoot": false },
-          { "DeviceId": "1", "FriendlyName": "Samsung 990 PRO", "HealthStatus": 1, "BusType": 17, "IsSystem": false, "IsBoot": false },
-          { "DeviceId": "2", "FriendlyName": "Archive", "HealthStatus": 0, "BusType": 11, "IsSystem": false, "IsBoot": false }
+          { "DeviceId": "0", "FriendlyName": "Data HDD", "HealthStatus": 0, "BusType": 11 },
+          { "DeviceId": "1", "FriendlyName": "Samsung 990 PRO", "HealthStatus": 1, "BusType": 17 },
+          { "DeviceId": "2", "FriendlyName": "Archive", "HealthStatus": 0, "BusType": 11 }
         ],
+        "MSFT_Disk": [ { "Number": 0, "IsSystem": false, "IsBoot": false }, { "Number": 2, "IsSystem": false, "IsBoot": false } ],
         "MSFT_StorageReliabilityCounter": [
           { "DeviceId": "1", "Temperature": 41 }, { "DeviceId": "0", "Temperature": 0 }, { "DeviceId": "2", "Temperature": 150 }, { "DeviceId": "9", "Temperature": 30 }
         ]
@@ -48,7 +49,7 @@ public class HardwareTests
     [Fact]
     public void Read_PutsTheFlaggedBootDiskFirstAndFallsBackToRyzenMaster()
     {
-        WriteWmi("{" + Disks.Replace("\"Archive\", \"HealthStatus\": 0, \"BusType\": 11, \"IsSystem\": false", "\"Archive\", \"HealthStatus\": 0, \"BusType\": 11, \"IsSystem\": true") + "}");
+        WriteWmi("{" + Disks.Replace("\"Number\": 2, \"IsSystem\": false", "\"Number\": 2, \"IsSystem\": true") + "}");
         Environment.SetEnvironmentVariable("STUB_CPU_TEMP", "52.875");
 
         var snap = HardwareProbe.Read();
@@ -58,6 +59,17 @@ public class HardwareTests
         Assert.Null(snap.Gpu);
         Assert.Equal(53, snap.CpuTempC);
         Assert.Equal("AMD Ryzen Master", snap.CpuTempSource);
+    }
+
+    [Fact]
+    public void Read_TakesTheWindowsThermalZoneCounterInKelvin()
+    {
+        WriteWmi("""{ "Win32_PerfFormattedData_Counters_ThermalZoneInformation": [ { "Name": "TZ0", "Temperature": 318 }, { "Name": "TZ1", "Temperature": 40 } ] }""");
+
+        var snap = HardwareProbe.Read();
+
+        Assert.Equal(45, snap.CpuTempC);
+        Assert.Equal("Windows thermal zone", snap.CpuTempSource);
     }
 
     [Fact]

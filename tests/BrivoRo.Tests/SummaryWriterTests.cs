@@ -45,8 +45,9 @@ public class SummaryWriterTests
             Event("stornvme", 129, 2, DateTime.Now.AddDays(-4)));
         WriteLog("Application", Event("Application Error", 1000, 1, DateTime.Now.AddHours(-3), data: "game.exe"));
         File.WriteAllText(WmiFile, """
-            { "MSFT_PhysicalDisk": [ { "DeviceId": "0", "FriendlyName": "SSD", "HealthStatus": 0, "BusType": 17, "IsSystem": true, "IsBoot": true },
-              { "DeviceId": "1", "FriendlyName": "WDC Blue", "HealthStatus": 1, "BusType": 11, "IsSystem": false, "IsBoot": false } ] }
+            { "MSFT_PhysicalDisk": [ { "DeviceId": "0", "FriendlyName": "SSD", "HealthStatus": 0, "BusType": 17 },
+              { "DeviceId": "1", "FriendlyName": "WDC Blue", "HealthStatus": 1, "BusType": 11 } ],
+              "MSFT_Disk": [ { "Number": 0, "IsSystem": true, "IsBoot": true } ] }
             """);
         Environment.SetEnvironmentVariable("STUB_GPU", "NVIDIA GeForce RTX 4070, 85");
         Environment.SetEnvironmentVariable("STUB_CPU_TEMP", "52.875");
