@@ -4,9 +4,6 @@
  * readings. It picks one value by label priority. Any failure moves on to the next mapping name,
  * and the method returns null at the end.
  */
-using System.Management;
-using System.Windows.Automation;
-
 namespace BrivoRo.Core;
 
 internal static class HwinfoReader
@@ -64,7 +61,7 @@ internal static class HwinfoReader
                     // reading is a double at byte 284.
                     var labelOriginal = ReadSz(acc, at + 4 + 4 + 4, 128);
                     var value = acc.ReadDouble(at + 4 + 4 + 4 + 128 + 128 + 16);
-                    if (!HardwareProbePlausible(value))
+                    if (!PlausibleCpuTemp(value))
                     {
                         continue;
                     }
@@ -104,7 +101,7 @@ internal static class HwinfoReader
     /// <summary>
     /// Inclusive 15–115 °C; readings outside it are skipped, not clamped.
     /// </summary>
-    private static bool HardwareProbePlausible(double c) => c >= 15 && c <= 115;
+    private static bool PlausibleCpuTemp(double c) => c >= 15 && c <= 115;
 
     /// <summary>
     /// A group with no value yet takes b as is.
