@@ -222,7 +222,6 @@ public sealed class HealthEngine : IDisposable
         // before NewEvent.
         _dispatcher.BeginInvoke(() =>
         {
-            bool added;
             lock (_gate)
             {
                 if (Events.Any(x => x.Key == ev.Key))
@@ -230,11 +229,6 @@ public sealed class HealthEngine : IDisposable
                     return;
                 }
                 Events.Insert(0, ev);
-                added = true;
-            }
-            if (!added)
-            {
-                return;
             }
 
             Recompute();
