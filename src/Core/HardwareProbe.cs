@@ -72,7 +72,7 @@ public static class HardwareProbe
             }
 
             // Physical disks and their firmware/OS health verdict.
-            var physical = new Dictionary<string, (string Name, string Health, string Bus, bool IsBoot)>(StringComparer.OrdinalIgnoreCase);
+            var physical = new Dictionary<string, (string Name, string Health, string? Bus, bool IsBoot)>(StringComparer.OrdinalIgnoreCase);
             using (var searcher = new System.Management.ManagementObjectSearcher(
                 @"root\Microsoft\Windows\Storage", "SELECT * FROM MSFT_PhysicalDisk"))
             {
@@ -357,10 +357,9 @@ public static class HardwareProbe
     /// </summary>
     static (int Temp, string Source)? TryRyzenMasterCpuTemp(List<string> notes)
     {
-        string? exe;
         try
         {
-            exe = FindRyzenMasterCli();
+            var exe = FindRyzenMasterCli();
             if (exe == null) return null;
             var psi = new ProcessStartInfo
             {
