@@ -109,16 +109,16 @@ public static class IconFactory
     /// </summary>
     public static Icon FromColor(Color status, Color? heat = default, bool gameAttention = false)
     {
-        // With no heat color both bars share the same color value as GameGold; the one value feeds
-        // both bars and no number is stamped.
-        var gpu = heat ?? Color.FromArgb(242, 193, 78);
+        // With no heat color both bars use GameGold; the one value feeds both bars and no number is
+        // stamped.
+        var bars = heat ?? GameGold;
         var frames = new List<Bitmap>();
         try
         {
             foreach (var size in TraySizes())
             {
                 var bmp = new Bitmap(size, size, PixelFormat.Format32bppPArgb);
-                Render(bmp, gpu, gpu, status, gameAttention);
+                Render(bmp, bars, bars, status, gameAttention);
                 frames.Add(bmp);
             }
             return ToMultiSizeIcon(frames);
@@ -717,9 +717,9 @@ public static class IconFactory
             bw.Write((short)1);
             bw.Write((short)frames.Count);
 
-            var pngs = new List<byte[]>(frames.Count);
+            var images = new List<byte[]>(frames.Count);
             foreach (var bmp in frames)
-                pngs.Add(EncodeIcoFrame(bmp));
+                images.Add(EncodeIcoFrame(bmp));
 
             // Image data starts after the 6-byte header and one 16-byte directory entry per frame:
             // four frames put the first image at byte 70.
@@ -736,13 +736,13 @@ public static class IconFactory
                 bw.Write((short)32);
                 // Each entry records its image's byte length and absolute offset; the offset then
                 // advances by that length so images sit back to back in directory order.
-                bw.Write(pngs[i].Length);
+                bw.Write(images[i].Length);
                 bw.Write(offset);
-                offset += pngs[i].Length;
+                offset += images[i].Length;
             }
 
-            foreach (var png in pngs)
-                bw.Write(png);
+            foreach (var image in images)
+                bw.Write(image);
 
             bw.Flush();
         }
