@@ -277,8 +277,11 @@ public static class HardwareProbe
         return (null, null);
     }
 
-    /// <summary>Rejects implausible readings.</summary>
-    static bool PlausibleCpuTemp(double c) => c >= 15 && c <= 115;
+    /// <summary>
+    /// Rejects implausible readings: inclusive 15–115 °C; readings outside it are skipped, not
+    /// clamped.
+    /// </summary>
+    internal static bool PlausibleCpuTemp(double c) => c >= 15 && c <= 115;
 
     static (int Temp, string Source)? TryAcpiCpuTemp()
     {

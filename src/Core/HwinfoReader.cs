@@ -61,7 +61,7 @@ internal static class HwinfoReader
                     // reading is a double at byte 284.
                     var labelOriginal = ReadSz(acc, at + 4 + 4 + 4, 128);
                     var value = acc.ReadDouble(at + 4 + 4 + 4 + 128 + 128 + 16);
-                    if (!PlausibleCpuTemp(value))
+                    if (!HardwareProbe.PlausibleCpuTemp(value))
                     {
                         continue;
                     }
@@ -97,11 +97,6 @@ internal static class HwinfoReader
         }
         return null;
     }
-
-    /// <summary>
-    /// Inclusive 15–115 °C; readings outside it are skipped, not clamped.
-    /// </summary>
-    private static bool PlausibleCpuTemp(double c) => c >= 15 && c <= 115;
 
     /// <summary>
     /// A group with no value yet takes b as is.
